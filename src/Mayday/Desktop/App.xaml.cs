@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Mayday.Desktop;
+
+public partial class App : Application
+{
+}
