@@ -193,6 +193,24 @@ public partial class MainWindow : Window
         UpdateComposer();
     }
 
+    /// <summary>
+    /// Stages a file for the next Send. A reply staged before stays and goes with the file.
+    /// </summary>
+    private void Stage(FileDraft draft)
+    {
+        fileDraft = draft;
+        DraftTitle.Text = draft.Kind switch
+        {
+            "image" => "Изображение",
+            "video" => "Видео",
+            _ => "Файл"
+        };
+        DraftPreview.Text = draft.Name;
+        DraftBar.Visibility = Visibility.Visible;
+        Composer.Focus();
+        UpdateComposer();
+    }
+
     private bool CanDraftFile => online && !transferring
             && connection?.ChatExtras == true && SelectedChat is { CanAttach: true };
 
