@@ -25,7 +25,6 @@ internal sealed class DesktopConnection : IDisposable
     private readonly SemaphoreSlim writing = new(1, 1);
     private readonly ConcurrentDictionary<long, TaskCompletionSource<JsonElement>> pending = new();
     private readonly TaskCompletionSource<LinkFrame> approval = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly CancellationTokenSource closing = new();
     private long sequence;
     private LinkException? ended;
 
@@ -159,7 +158,6 @@ internal sealed class DesktopConnection : IDisposable
     public void Dispose()
     {
         End(new LinkException("Связь с телефоном закрыта.", expired: true));
-        closing.Cancel();
         socket.Dispose();
     }
 
@@ -190,9 +188,9 @@ internal sealed class DesktopConnection : IDisposable
             RandomNumberGenerator.Fill(data.AsSpan(0, NonceSize));
             seal.Encrypt(data.AsSpan(0, NonceSize), plain, data.AsSpan(NonceSize, plain.Length),
                 data.AsSpan(NonceSize + plain.Length));
-            await socket.SendAsync(data, WebSocketMessageType.Binary, true, closing.Token).ConfigureAwait(false);
+            await socket.SendAsync(data, WebSocketMessageType.Binary, true, CancellationToken.None).ConfigureAwait(false);
         }
-        catch (Exception error) when (error is WebSocketException or ObjectDisposedException or OperationCanceledException)
+        catch (Exception error) when (error is WebSocketException or ObjectDisposedException)
         {
             End(new LinkException("Связь с телефоном прервалась.", expired: true));
             throw ended!;
@@ -209,7 +207,7 @@ internal sealed class DesktopConnection : IDisposable
         var reason = new LinkException("Связь с телефоном прервалась.", expired: true);
         try
         {
-            while (await ReceiveAsync(socket, closing.Token).ConfigureAwait(false) is (var kind, var data))
+            while (await ReceiveAsync(socket, CancellationToken.None).ConfigureAwait(false) is (var kind, var data))
             {
                 if (kind == WebSocketMessageType.Text)
                 {
