@@ -354,15 +354,17 @@ public partial class MainWindow : Window
             if (!ReferenceEquals(active, connection) || !ReferenceEquals(fileDraft, draft))
                 return;
             // Text is cleared only if the user stayed in the chat and did not edit the caption
-            // meanwhile.
+            // meanwhile. The sent file and its reply target are cleared either way.
             if (selectedOwner == owner && Composer.Text == caption)
-            {
                 Composer.Clear();
-                if (replyDraft?.Id == replyTo)
-                    ClearDraft();
-            }
+            if (replyDraft?.Id == replyTo)
+                ClearDraft();
             // Rooms are reloaded so the chat list preview reflects the sent file.
             await RefreshAsync(true);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            ShowActionError(error);
         }
         catch (Exception error) when (IsLinkFailure(error))
         {
@@ -416,13 +418,15 @@ public partial class MainWindow : Window
             if (ReferenceEquals(active, connection))
                 ActionNotice.Text = "Файл сохранён.";
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+            or FormatException or NotSupportedException)
         {
             ShowActionError(error);
         }
         catch (Exception error) when (IsLinkFailure(error))
         {
-            HandleFailure(error);
+            if (ReferenceEquals(active, connection))
+                HandleFailure(error);
         }
         finally
         {
