@@ -580,7 +580,7 @@ public partial class MainWindow : Window
         try
         {
             var invite = DesktopInvite.Create(
-                Environment.GetEnvironmentVariable("MAYDAY_DESKTOP_RELAY") ?? "https://203.0.113.10/mayday", false);
+                Environment.GetEnvironmentVariable("MAYDAY_DESKTOP_RELAY") ?? DesktopInvite.DefaultRelay, false);
             candidate = await DesktopConnection.OpenAsync(invite, attempt.Token, direct);
             // A newer attempt or the window closing cancelled this one while it was opening.
             if (attempt.IsCancellationRequested)
