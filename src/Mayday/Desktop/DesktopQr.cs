@@ -11,7 +11,7 @@ internal static class DesktopQr
     /// Medium error correction recovers about 15% of damaged codewords; overlong links throw.
     /// </summary>
     public static byte[] Create(string link) =>
-        global::Net.Codecrete.QrCodeGenerator.QrCode
+        QrCode
             .EncodeText(link, QrCode.Ecc.Medium)
             .ToPngBitmap(6, 4);
 }
