@@ -6,7 +6,7 @@ using SmartApi;
 
 namespace Mayday.Tests;
 
-/// <summary>C1: ConsoleApplication4 run under Mono, as its users run it.</summary>
+/// <summary>ConsoleApplication4 run under Mono, as its users run it.</summary>
 public class ConsoleApplicationTests
 {
     private static async Task<string> RunAsync()

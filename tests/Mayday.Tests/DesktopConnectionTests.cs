@@ -6,7 +6,7 @@ using RelayPhone;
 namespace Mayday.Tests;
 
 /// <summary>
-/// D1 to D12 through DesktopConnection as MainWindow joins it, against the relay-and-phone
+/// The desktop's jobs through DesktopConnection as MainWindow joins it, against the relay-and-phone
 /// stand-in: an invite for the relay, OpenAsync, the phone reading invite.Link, WaitForApprovalAsync.
 /// </summary>
 public sealed class DesktopConnectionTests : IDisposable
